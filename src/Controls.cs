@@ -6,7 +6,6 @@ using DALMEVIA.DAL;
 using veltelix.Model;
 using veltelix.DbHelper;
 using System.Data.Common;
-using veltelix.JTable;
 using log4net;
 using System.Threading.Tasks;
 using veltelix.DriverHelper;

@@ -57,7 +57,7 @@ namespace veltelix
         /// <summary>
         /// The argument only selects this overload. It drops the trailing separator, then the last
         /// folder, so C:\App\Client\ gives C:\App\DataBase\invoice.db. A base path with no
-        /// backslash before its last character makes Substring throw.
+        /// directory separator before its last character makes Substring throw.
         /// </summary>
         private GlobalManager(int enmuType)
         {
@@ -65,7 +65,7 @@ namespace veltelix
             string subPath = _appPath.Substring(0, _appPath.Length - 1);
 
             this._connectionClientString = string.Format("data source={0};password=<db-password>",
-                Path.Combine(subPath.Substring(0, subPath.LastIndexOf(@"\")), "DataBase\\invoice.db"));
+                Path.Combine(subPath.Substring(0, subPath.LastIndexOf(Path.DirectorySeparatorChar)), "DataBase\\invoice.db"));
         }
 
         /// <summary>

@@ -105,7 +105,7 @@ namespace veltelix
             try
             {
                
-                string url = "http://service.example/api/client/getPsystemValueByKey";
+                string url = System.Configuration.ConfigurationManager.AppSettings["SettingsServiceUrl"];
 
                
                 long stamp = Convert.ToInt64(GetTimestamp());

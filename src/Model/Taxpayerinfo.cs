@@ -1,0 +1,18 @@
+namespace veltelix.Model
+{
+    /// <summary>
+    /// 纳税人信息
+    /// </summary>
+    public class Taxpayerinfo
+    {
+        public string TaxpayerSeq { get; set; }
+        /// <summary>
+        /// 纳税人识别号
+        /// </summary>
+        public string TaxpayerCode { get; set; }
+        public string TaxpayerName { get; set; }
+        public string TaxpayerAlias { get; set; }
+        public string TaxDeviceNo { get; set; }
+        public string UpdateDate { get; set; }
+    }
+}
