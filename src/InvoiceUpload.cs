@@ -42,9 +42,9 @@ namespace veltelix
                 {
                     usingPort = 1114;
                 }
-                // Only the first free port whose Start returns an empty string is kept and written
-                // back. If all five are busy or fail, no port is saved and usingPort keeps the
-                // value that was read.
+                // Only the first free port whose Start returns an empty string is kept in usingPort,
+                // which Theout dials, and written back. If all five are busy or fail, no port is
+                // saved and usingPort keeps the value that was read.
                 for (int i = usingPort; i < usingPort + 5; i++)
                 {
                     if (!PortInUse(i))
@@ -63,6 +63,7 @@ namespace veltelix
                         else
                         {
                             isSocketSuccess = true;
+                            usingPort = i;
                             WritePort(i);
                             break;
                         }

@@ -50,10 +50,13 @@ namespace veltelix
                 }
                 current.BeginAcceptTcpClient(Accept, current);
             }
+            catch (ObjectDisposedException)
+            {
+                // 已停止监听
+            }
             catch (Exception ex)
             {
-                // 停止监听后也到这里
-                LogHelper.WriteLog("SocketHelper.Accept:" + ex.Message);
+                LogHelper.ErrorLog("SocketHelper.Accept error", ex);
             }
         }
 
