@@ -2,6 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
 
@@ -28,7 +29,15 @@ namespace veltelix.Tests
             Directory.CreateDirectory(dir);
             foreach (string file in Directory.GetFiles(Dir))
             {
-                File.Copy(file, dir + Path.GetFileName(file));
+                // Under Mono a second copy of a native library crashes the process; a link to the one file does not.
+                if (file.EndsWith(".so"))
+                {
+                    symlink(file, dir + Path.GetFileName(file));
+                }
+                else
+                {
+                    File.Copy(file, dir + Path.GetFileName(file));
+                }
             }
             AppDomain domain = AppDomain.CreateDomain("sandbox", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = dir + "veltelix.Tests.dll.config" });
             try
@@ -43,6 +52,9 @@ namespace veltelix.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [DllImport("libc")]
+        private static extern int symlink(string target, string link);
 
         [Serializable]
         private class Call

@@ -1,0 +1,25 @@
+using Xunit;
+
+namespace veltelix.Tests
+{
+    public class DeviceTests
+    {
+        [Fact]
+        public void ReadSPWithoutUIFillsTheSettingsFromTheDeviceAndKeepsThemWithoutOne()
+        {
+            Sandbox.Run(() =>
+            {
+                Controls controls = new Controls();
+                Global.SettingModel.TaxpayerCode = "KEPT";
+                controls.ReadSPWithoutUI();
+                Assert.Equal("KEPT", Global.SettingModel.TaxpayerCode);
+
+                Sandbox.PlugDevice(1);
+                controls.ReadSPWithoutUI();
+                Assert.Equal(Sandbox.TaxpayerNo, Global.SettingModel.TaxpayerCode);
+                Assert.Equal("Test Co", Global.SettingModel.TaxpayerName);
+                Assert.Equal(Sandbox.DeviceNo, Global.SettingModel.DeviceNo);
+            });
+        }
+    }
+}
