@@ -30,7 +30,8 @@ namespace veltelix.Tests
                 Sandbox.MakeInvoiceDb(new[] { "1100", "1", "2026-12-01 10:00:00", null },
                     new[] { "1100", "2", "2026-12-02 10:00:00", "2026-12-05 10:00:00" },
                     new[] { "1100", "3", "2026-12-03 10:00:00", null });
-                ServiceStub.Server service = Sandbox.StartService("1", "1");
+                // With an interval of 0 the collect thread collects again every 100 ms, and finds nothing new.
+                ServiceStub.Server service = Sandbox.StartService("0", "1");
                 try
                 {
                     SqliteHelper.Instance.UpdateSyspara(new Syspara { Key = "WebServiceUrl", Value = Sandbox.ServiceUrl });
@@ -40,13 +41,12 @@ namespace veltelix.Tests
                     controls.ReadSPWithoutUI();
                     controls.SaveWithoutUI();
 
-                    Sandbox.WaitFor(() => Global.NeedUploadCount == 4 && Global.DoneUploadCount == 4, 40);
+                    string[] marks = { "2026-12-01 10:00:00", "2026-12-03 10:00:00", "2026-12-05 10:00:00", "2026-12-05 10:00:00" };
+                    Sandbox.WaitFor(() => SqliteHelper.Instance.GetFpkjTime(new Taxpayerinfo { TaxpayerCode = Sandbox.TaxpayerNo }).SequenceEqual(marks), 40);
                     Assert.Equal(new[] { "1100~1", "1100~2", "1100~3" }, service.Invoices.Keys.OrderBy(k => k));
                     Assert.Equal(new[] { "1100~2" }, service.Cancelled.Keys);
                     Assert.Equal("1", (string)service.Invoices["1100~1"].Element("SKSBLX"));
                     Assert.Equal("goods", (string)service.Invoices["1100~1"].Element("InvoiceItemList").Element("InvoiceItem").Element("SPMC"));
-                    Assert.Equal(new[] { "2026-12-01 10:00:00", "2026-12-03 10:00:00", "2026-12-05 10:00:00", "2026-12-05 10:00:00" },
-                        SqliteHelper.Instance.GetFpkjTime(new Taxpayerinfo { TaxpayerCode = Sandbox.TaxpayerNo }));
                 }
                 finally
                 {
@@ -93,7 +93,8 @@ namespace veltelix.Tests
                 IDC idc = IDC.Instance;
                 Assert.Equal("webserviceUrl为空", idc.StartEx());
                 // Nothing listens at the service address: the first batch of 100 gets no reply.
-                Global.SettingModel = new SettingModel { WebServiceUrl = Sandbox.ServiceUrl, TaxpayerCode = Sandbox.TaxpayerNo, TaxpayerName = "Test Co", IsAuto = "1", Interval = 1 };
+                Global.SettingModel = new SettingModel { WebServiceUrl = Sandbox.ServiceUrl, TaxpayerCode = Sandbox.TaxpayerNo, TaxpayerName = "Test Co", IsAuto = "0" };
+                Global.Collectnow = true;
                 Assert.Equal("设备编号为空", idc.StartEx());
                 Global.SettingModel.DeviceNo = Sandbox.DeviceNo;
                 try
