@@ -34,7 +34,7 @@ namespace veltelix.DbHelper
         /// <summary>
         /// SQLite 是原生库,不经过 Mono 的路径映射:连接字符串中的 \ 换成本机的分隔符(Windows 上不变)
         /// </summary>
-        public static string LocalPath(string path)
+        private static string LocalPath(string path)
         {
             return path.Replace('\\', Path.DirectorySeparatorChar);
         }
