@@ -23,7 +23,6 @@ namespace veltelix.XmlHelper
         /// </summary>
         public bool GetResponseSeqForTaxpayerInfoSaveRequest(string requestXml, out string responseSeq, out string responseTime)
         {
-            responseSeq = "";
             responseTime = "";
             XElement content;
             if (!Send(requestXml, out content, out responseSeq))
