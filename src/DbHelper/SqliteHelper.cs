@@ -23,7 +23,11 @@ namespace veltelix.DbHelper
 
         private const string TaxpayerColumns = "SELECT TaxpayerCode, TaxpayerSeq, TaxpayerName, TaxpayerAlias, TaxDeviceNo, UpdateDate FROM taxpayerinfo";
 
-        public static readonly SqliteHelper Instance = new SqliteHelper();
+        /// <summary>
+        /// 首次使用时才建库,在 IDC 还原 DataBase\veltelix.db 之后
+        /// </summary>
+        private static readonly Lazy<SqliteHelper> instance = new Lazy<SqliteHelper>(() => new SqliteHelper());
+        public static SqliteHelper Instance => instance.Value;
 
         private SqliteHelper()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using veltelix.DbHelper;
 using veltelix.Model;
@@ -31,12 +32,28 @@ namespace veltelix.Tests
         {
             Sandbox.Run(() =>
             {
-                SqliteHelper.Instance.AddTaxpayerInfo(new Taxpayerinfo { TaxpayerCode = "A1", TaxpayerSeq = "S1", TaxpayerName = "Alpha", TaxDeviceNo = "D1" });
-                File.Copy(Sandbox.Dir + "DataBase/veltelix.db", Sandbox.Dir + "DataBase/veltelix_bak.db");
-                File.WriteAllText(Sandbox.Dir + "DataBase/veltelix.db", "");
-
-                Assert.Equal("A1", IDC.Instance.GetSettings().TaxpayerCode);
+                MakeEmptyDatabaseAndBackup();
+                new InvoiceUpload();
+                Assert.Equal(Sandbox.ServiceUrl, Global.SettingModel.WebServiceUrl);
+                Assert.Equal("A1", Global.SettingModel.TaxpayerCode);
+                Assert.Equal("S1", Global.TaxpayerSeq);
             });
+        }
+
+        /// <summary>Under Mono a method that names SqliteHelper.Instance may create it when compiled, so this one does not.</summary>
+        private static void MakeEmptyDatabaseAndBackup()
+        {
+            Directory.CreateDirectory(Sandbox.Dir + "DataBase");
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + Sandbox.Dir + "DataBase/veltelix_bak.db"))
+            {
+                connection.Open();
+                SQLiteCommand command = new SQLiteCommand("CREATE TABLE syspara (Key TEXT PRIMARY KEY, Value TEXT);" +
+                    "CREATE TABLE taxpayerinfo (TaxpayerCode TEXT PRIMARY KEY, TaxpayerSeq TEXT, TaxpayerName TEXT, TaxpayerAlias TEXT, TaxDeviceNo TEXT, UpdateDate TEXT);" +
+                    "INSERT INTO syspara VALUES ('WebServiceUrl', @url); INSERT INTO taxpayerinfo VALUES ('A1', 'S1', 'Alpha', '', 'D1', '');", connection);
+                command.Parameters.AddWithValue("@url", Sandbox.ServiceUrl);
+                command.ExecuteNonQuery();
+            }
+            File.WriteAllText(Sandbox.Dir + "DataBase/veltelix.db", "");
         }
 
         [Fact]
