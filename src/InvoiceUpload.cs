@@ -229,12 +229,12 @@ namespace veltelix
                 // time in place.
                 if (!string.IsNullOrEmpty(_tpi.TaxpayerCode))
                 {
-                    if (SqliteHelper.Instance.AddOrUpdateMarkTime(_tpi, Global.EndDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
+                    if (SqliteHelper.Instance.AddOrUpdateMarkTime(_tpi, Global.BeginDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
                     {
                         Global.EndDt = DateTime.Now;
                     }
 
-                    if (SqliteHelper.Instance.AddOrUpdateZfMarkTime(_tpi, Global.ZfEndDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
+                    if (SqliteHelper.Instance.AddOrUpdateZfMarkTime(_tpi, Global.ZfBeginDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
                     {
                         Global.ZfEndDt = DateTime.Now;
                     }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -26,6 +27,9 @@ namespace veltelix.Tests
                 ServiceStub.Server service = Sandbox.StartService("3", "0");
                 try
                 {
+                    Taxpayerinfo taxpayer = new Taxpayerinfo { TaxpayerCode = Sandbox.TaxpayerNo };
+                    SqliteHelper.Instance.AddOrUpdateMarkTime(taxpayer, "2026-11-01 00:00:00", "2026-11-02 00:00:00");
+                    SqliteHelper.Instance.AddOrUpdateZfMarkTime(taxpayer, "2026-11-03 00:00:00", "2026-11-04 00:00:00");
                     InvoiceUpload upload = new InvoiceUpload();
                     upload.StartUpdateInvoiceData();
                     Assert.Equal(1114, StoredPort());
@@ -37,7 +41,10 @@ namespace veltelix.Tests
 
                     upload.FinishUpdateInvoiceData();
                     Assert.False(InvoiceUpload.PortInUse(1114));
-                    Assert.NotEqual("", SqliteHelper.Instance.GetFpkjTime(Global.SettingModel.ToTaxPayerInfo("", ""))[3]);
+                    // The begin of each uploaded range stays, and its end moves to the stop.
+                    string[] marks = SqliteHelper.Instance.GetFpkjTime(taxpayer);
+                    Assert.Equal(new[] { "2026-11-01 00:00:00", "2026-11-03 00:00:00" }, new[] { marks[0], marks[2] });
+                    Assert.True(DateTime.Parse(marks[1]) > DateTime.Now.AddMinutes(-1) && DateTime.Parse(marks[3]) > DateTime.Now.AddMinutes(-1));
                 }
                 finally
                 {
