@@ -56,6 +56,13 @@ namespace veltelix
                 taxpayerinfo.TaxDeviceNo = msg.DeviceNo;
                 taxpayerinfo.TaxpayerCode = msg.TaxpayerNo;
                 taxpayerinfo.TaxpayerName = msg.TaxpayerName;
+                // The device holds no alias or sequence, so a stored taxpayer keeps its own.
+                Taxpayerinfo stored = SqliteHelper.Instance.GetTaxpayerInfoModel(taxpayerinfo);
+                if (stored != null)
+                {
+                    taxpayerinfo.TaxpayerAlias = stored.TaxpayerAlias;
+                    taxpayerinfo.TaxpayerSeq = stored.TaxpayerSeq;
+                }
                             
                 Global.SettingModel.TaxpayerAlias = taxpayerinfo.TaxpayerAlias ;
                 string deviceno = taxpayerinfo.TaxpayerAlias ;

@@ -135,7 +135,7 @@ namespace veltelix
             {
                 if (!IntervalValue.HasValue)
                 {
-                    IntervalValue = Convert.ToInt32(GetSettingValueByKey("UoloadInoiceInfoTime"));
+                    IntervalValue = int.Parse(GetSettingValueByKey("UoloadInoiceInfoTime"));
                 }
                 return IntervalValue.Value;
             }
@@ -660,8 +660,8 @@ namespace veltelix
                     }
                     else
                     {
-                        beginDt = dict[fpdmFphms[0]];
-                        endDt = dict[fpdmFphms[fpdmFphms.Length - 1]];
+                        beginDt = dict.Values.Min();
+                        endDt = dict.Values.Max();
                     }
 
 

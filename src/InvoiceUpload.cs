@@ -138,11 +138,12 @@ namespace veltelix
         {
             try
             {
-                StreamReader file = File.OpenText(RecordPath);
-                JsonTextReader reader = new JsonTextReader(file);
-                JObject idcObj = (JObject)JToken.ReadFrom(reader);
-                usingPort = (int)idcObj["idcport"];
-                file.Close();
+                using (StreamReader file = File.OpenText(RecordPath))
+                {
+                    JsonTextReader reader = new JsonTextReader(file);
+                    JObject idcObj = (JObject)JToken.ReadFrom(reader);
+                    usingPort = (int)idcObj["idcport"];
+                }
             }
             catch (Exception ex)
             {
@@ -186,8 +187,9 @@ namespace veltelix
             
             string ip = NetWorkHelper.GetAddressIP();
 
-            // A new client is created on every tick. It connects to this service's own listening
-            // port, so an upload happens only while the local socket is accepting connections.
+            // A new client is created on every tick, and StartWork closes it. It connects to this
+            // service's own listening port, so an upload happens only while the local socket is
+            // accepting connections.
             tcpcz = new TcpClient();
             if (!tcpcz.Connected)
             {
@@ -214,6 +216,10 @@ namespace veltelix
             catch (Exception ex)
             {
                 LogHelper.ErrorLog("StartWork失败：", ex);
+            }
+            finally
+            {
+                client.Close();
             }
         }
         /// <summary>

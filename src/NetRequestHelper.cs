@@ -87,7 +87,11 @@ namespace veltelix
                     return eqJsClient;
                 }
                 // The body is read as UTF-8 whatever charset the server declares.
-                str = (new StreamReader(((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream(), Encoding.UTF8)).ReadToEnd();
+                // The response is closed with its reader, so the connection goes back to the pool.
+                using (StreamReader reader = new StreamReader(((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream(), Encoding.UTF8))
+                {
+                    str = reader.ReadToEnd();
+                }
                 eqJsClient = str;
             }
             catch (WebException webException)
@@ -107,6 +111,7 @@ namespace veltelix
                 {
                     eqJsClient = "402";
                 }
+                response?.Close();
             }
             return eqJsClient;
         }

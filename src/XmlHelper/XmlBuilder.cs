@@ -174,11 +174,11 @@ namespace veltelix.XmlHelper
             sbContent.Append(info.TaxDeviceNo);
             sbContent.Append("</TaxDeviceNo>");
             sbContent.Append("<TaxpayerName>");
-            sbContent.Append(info.TaxpayerName);
+            sbContent.Append(XmlEscape(info.TaxpayerName));
             sbContent.Append("</TaxpayerName>");
             sbContent.Append("<TaxpayerName2>");
-            // Only the alias is escaped here with SecurityElement.Escape, which replaces &, <, >,
-            // " and '. The other taxpayer fields are appended as given.
+            // The name and the alias are escaped with SecurityElement.Escape, which replaces &, <,
+            // >, " and '. The other taxpayer fields are codes and dates, appended as given.
             sbContent.Append(XmlEscape(info.TaxpayerAlias));
             sbContent.Append("</TaxpayerName2>");
             sbContent.Append("<UpdateDate>");
@@ -237,7 +237,8 @@ namespace veltelix.XmlHelper
         {
             var sbTemp = new StringBuilder();
             sbTemp.Append("<InvoiceList>");
-            // Field values are appended as given, so the element order here is the order sent.
+            // Names, addresses, bank accounts, the remark and the goods names and specifications are
+            // escaped; the other values are appended as given. The element order here is the order sent.
             foreach (var info in infos)
             {
                 sbTemp.Append("<Invoice>");
@@ -281,31 +282,31 @@ namespace veltelix.XmlHelper
                 sbTemp.Append(info.kpr);
                 sbTemp.Append("</KPR>");
                 sbTemp.Append("<ZYSPMC>");
-                sbTemp.Append(info.zyspmc);
+                sbTemp.Append(XmlEscape(info.zyspmc));
                 sbTemp.Append("</ZYSPMC>");
                 sbTemp.Append("<GF_NSRMC>");
-                sbTemp.Append(info.gf_nsrmc);
+                sbTemp.Append(XmlEscape(info.gf_nsrmc));
                 sbTemp.Append("</GF_NSRMC>");
                 sbTemp.Append("<GF_NSRSBH>");
                 sbTemp.Append(info.gf_nsrsbh);
                 sbTemp.Append("</GF_NSRSBH>");
                 sbTemp.Append("<GF_DZDH>");
-                sbTemp.Append(info.gf_dzdh);
+                sbTemp.Append(XmlEscape(info.gf_dzdh));
                 sbTemp.Append("</GF_DZDH>");
                 sbTemp.Append("<GF_YHZH>");
-                sbTemp.Append(info.gf_yhzh);
+                sbTemp.Append(XmlEscape(info.gf_yhzh));
                 sbTemp.Append("</GF_YHZH>");
                 sbTemp.Append("<XF_NSRMC>");
-                sbTemp.Append(info.xf_nsrmc);
+                sbTemp.Append(XmlEscape(info.xf_nsrmc));
                 sbTemp.Append("</XF_NSRMC>");
                 sbTemp.Append("<XF_NSRSBH>");
                 sbTemp.Append(info.xf_nsrsbh);
                 sbTemp.Append("</XF_NSRSBH>");
                 sbTemp.Append("<XF_DZDH>");
-                sbTemp.Append(info.xf_dzdh);
+                sbTemp.Append(XmlEscape(info.xf_dzdh));
                 sbTemp.Append("</XF_DZDH>");
                 sbTemp.Append("<XF_YHZH>");
-                sbTemp.Append(info.xf_yhzh);
+                sbTemp.Append(XmlEscape(info.xf_yhzh));
                 sbTemp.Append("</XF_YHZH>");
                 sbTemp.Append("<XSBM>");
                 sbTemp.Append(info.xsbm);
@@ -323,7 +324,7 @@ namespace veltelix.XmlHelper
                 sbTemp.Append(info.jzpzhm);
                 sbTemp.Append("</JZPZHM>");
                 sbTemp.Append("<BZ>");
-                sbTemp.Append(info.bz);
+                sbTemp.Append(XmlEscape(info.bz));
                 sbTemp.Append("</BZ>");
                 sbTemp.Append("<FHR>");
                 sbTemp.Append(info.fhr);
@@ -462,13 +463,13 @@ namespace veltelix.XmlHelper
                     sbTemp.Append(mx.se);
                     sbTemp.Append("</SE>");
                     sbTemp.Append("<SPMC>");
-                    sbTemp.Append(mx.spmc);
+                    sbTemp.Append(XmlEscape(mx.spmc));
                     sbTemp.Append("</SPMC>");
                     sbTemp.Append("<SPSM>");
                     sbTemp.Append(mx.spsm);
                     sbTemp.Append("</SPSM>");
                     sbTemp.Append("<GGXH>");
-                    sbTemp.Append(mx.ggxh);
+                    sbTemp.Append(XmlEscape(mx.ggxh));
                     sbTemp.Append("</GGXH>");
                     sbTemp.Append("<JLDW>");
                     sbTemp.Append(mx.jldw);
@@ -564,13 +565,13 @@ namespace veltelix.XmlHelper
                 sbTemp_.Append(mx.se);
                 sbTemp_.Append("</SE>");
                 sbTemp_.Append("<SPMC>");
-                sbTemp_.Append(mx.spmc);
+                sbTemp_.Append(XmlEscape(mx.spmc));
                 sbTemp_.Append("</SPMC>");
                 sbTemp_.Append("<SPSM>");       //商品税目
                 sbTemp_.Append(mx.spsm);
                 sbTemp_.Append("</SPSM>");
                 sbTemp_.Append("<GGXH>");
-                sbTemp_.Append(mx.ggxh);
+                sbTemp_.Append(XmlEscape(mx.ggxh));
                 sbTemp_.Append("</GGXH>");
                 sbTemp_.Append("<JLDW>");
                 sbTemp_.Append(mx.jldw);

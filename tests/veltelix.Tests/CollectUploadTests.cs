@@ -46,7 +46,7 @@ namespace veltelix.Tests
                     Assert.Equal(new[] { "1100~1", "1100~2", "1100~3" }, service.Invoices.Keys.OrderBy(k => k));
                     Assert.Equal(new[] { "1100~2" }, service.Cancelled.Keys);
                     Assert.Equal("1", (string)service.Invoices["1100~1"].Element("SKSBLX"));
-                    Assert.Equal("goods", (string)service.Invoices["1100~1"].Element("InvoiceItemList").Element("InvoiceItem").Element("SPMC"));
+                    Assert.Equal("nuts & bolts", (string)service.Invoices["1100~1"].Element("InvoiceItemList").Element("InvoiceItem").Element("SPMC"));
                 }
                 finally
                 {
@@ -72,7 +72,7 @@ namespace veltelix.Tests
                 CollectDataMethods.Instance.Begin(1, Sandbox.DeviceNo, Sandbox.TaxpayerNo);
                 Assert.Equal(1, Global.CurrentType);
                 Assert.Equal(3, Global.NeedUploadCount);
-                Assert.Equal("goods", FpkjUploadQueue.Instance.DeQueue().FpkjmxItems.Single().spmc);
+                Assert.Equal("nuts & bolts", FpkjUploadQueue.Instance.DeQueue().FpkjmxItems.Single().spmc);
                 Assert.Equal(new[] { "4" }, Drain(FpkjUploadQueue.Instance));
                 Assert.Equal(new[] { "2" }, Drain(FpkjZfUploadQueue.Instance));
 

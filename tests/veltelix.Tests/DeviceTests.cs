@@ -1,3 +1,5 @@
+using veltelix.DbHelper;
+using veltelix.Model;
 using Xunit;
 
 namespace veltelix.Tests
@@ -14,8 +16,11 @@ namespace veltelix.Tests
                 controls.ReadSPWithoutUI();
                 Assert.Equal("KEPT", Global.SettingModel.TaxpayerCode);
 
+                SqliteHelper.Instance.AddTaxpayerInfo(new Taxpayerinfo { TaxpayerCode = Sandbox.TaxpayerNo, TaxpayerSeq = "S1", TaxpayerAlias = "Shop" });
                 Sandbox.PlugDevice(1);
                 controls.ReadSPWithoutUI();
+                Assert.Equal("Shop", Global.SettingModel.TaxpayerAlias);
+                Assert.Equal("S1", Global.TaxpayerSeq);
                 Assert.Equal(Sandbox.TaxpayerNo, Global.SettingModel.TaxpayerCode);
                 Assert.Equal("Test Co", Global.SettingModel.TaxpayerName);
                 Assert.Equal(Sandbox.DeviceNo, Global.SettingModel.DeviceNo);

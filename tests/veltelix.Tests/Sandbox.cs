@@ -99,7 +99,7 @@ namespace veltelix.Tests
                 foreach (string[] invoice in invoices)
                 {
                     SQLiteCommand insert = new SQLiteCommand("INSERT INTO fpkj (fpdm, fphm, skpbh, xf_nsrsbh, kprq, zfrq, zfbz) VALUES (@fpdm, @fphm, @skpbh, @nsrsbh, @kprq, @zfrq, @zfbz);" +
-                        "INSERT INTO fpkjmx (fpdm, fphm, fpmxxh, spmc) VALUES (@fpdm, @fphm, 1, 'goods');", connection);
+                        "INSERT INTO fpkjmx (fpdm, fphm, fpmxxh, spmc) VALUES (@fpdm, @fphm, 1, 'nuts & bolts');", connection);
                     insert.Parameters.AddWithValue("@fpdm", invoice[0]);
                     insert.Parameters.AddWithValue("@fphm", invoice[1]);
                     insert.Parameters.AddWithValue("@skpbh", DeviceNo);

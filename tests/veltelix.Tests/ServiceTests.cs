@@ -18,16 +18,16 @@ namespace veltelix.Tests
         public void EveryRequestIsTheEnvelopeWithItsBusinessAndPayload()
         {
             XmlBuilder builder = XmlBuilder.Instance;
-            Fpkj fpkj = new Fpkj { fpdm = "1100", fphm = "7", kprq = "2026-12-01 10:00:00" };
-            fpkj.FpkjmxItems.Add(new Fpkjmx { spmc = "goods" });
-            fpkj.FpkjqdItems.Add(new Fpkjmx { spmc = "list", hsdj = "9" });
+            Fpkj fpkj = new Fpkj { fpdm = "1100", fphm = "7", kprq = "2026-12-01 10:00:00", gf_nsrmc = "Buyer & Co", bz = "<remark>" };
+            fpkj.FpkjmxItems.Add(new Fpkjmx { spmc = "goods", ggxh = "M8 & <M10>" });
+            fpkj.FpkjqdItems.Add(new Fpkjmx { spmc = "list & more", hsdj = "9" });
             Dictionary<string, string> messages = new Dictionary<string, string>
             {
                 ["SystemTest"] = builder.SystemTestRequest(),
                 ["GetSysPublickey"] = builder.GetSysPublickeyRequest(),
                 ["GetSysTime"] = builder.GetSysTimeRequest(),
                 ["GetSysParameter"] = builder.GetSysParameterRequest(),
-                ["TaxpayerSave"] = builder.TaxpayerInfoSaveRequest(new Taxpayerinfo { TaxpayerCode = "A1", TaxpayerAlias = "A&B <1>" }),
+                ["TaxpayerSave"] = builder.TaxpayerInfoSaveRequest(new Taxpayerinfo { TaxpayerCode = "A1", TaxpayerName = "A & B Co", TaxpayerAlias = "A&B <1>" }),
                 ["InvoiceInfoUpload"] = builder.InvoiceListRequest(new[] { fpkj }),
                 ["InvoiceInfoCancel"] = builder.ZfInvoiceListRequest(new[] { fpkj })
             };
@@ -41,14 +41,18 @@ namespace veltelix.Tests
 
             XElement taxpayer = Payload(XElement.Parse(messages["TaxpayerSave"]));
             Assert.Equal("A1", (string)taxpayer.Element("TaxpayerCode"));
+            Assert.Equal("A & B Co", (string)taxpayer.Element("TaxpayerName"));
             Assert.Equal("A&B <1>", (string)taxpayer.Element("TaxpayerName2"));
 
             XElement invoice = Payload(XElement.Parse(messages["InvoiceInfoCancel"])).Element("Invoice");
             Assert.Equal("7", (string)invoice.Element("FPHM"));
             Assert.Equal(Global.CurrentType.ToString(), (string)invoice.Element("SKSBLX"));
+            Assert.Equal("Buyer & Co", (string)invoice.Element("GF_NSRMC"));
+            Assert.Equal("<remark>", (string)invoice.Element("BZ"));
+            Assert.Equal("M8 & <M10>", (string)invoice.Element("InvoiceItemList").Element("InvoiceItem").Element("GGXH"));
             Assert.Equal("goods", (string)invoice.Element("InvoiceItemList").Element("InvoiceItem").Element("SPMC"));
             XElement listLine = invoice.Element("InvoiceQDList").Element("InvoiceItem");
-            Assert.Equal("list", (string)listLine.Element("SPMC"));
+            Assert.Equal("list & more", (string)listLine.Element("SPMC"));
             Assert.Equal("", (string)listLine.Element("HSDJ"));
         }
 
@@ -68,7 +72,11 @@ namespace veltelix.Tests
                     service.Stop();
                 }
             });
-            Sandbox.Run(() => Assert.Equal("1", IDC.GetIsUpLoadValue()));
+            Sandbox.Run(() =>
+            {
+                Assert.Equal("1", IDC.GetIsUpLoadValue());
+                Assert.Equal(10, IDC.GetIntervalValue());
+            });
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using veltelix.DbHelper;
@@ -72,6 +74,8 @@ namespace veltelix.Tests
                     upload.Theout(null, null);
                     Sandbox.WaitFor(() => SqliteHelper.Instance.GetTaxpayerInfoModel() != null, 10);
                     Assert.Equal(service.Taxpayers[Sandbox.TaxpayerNo], SqliteHelper.Instance.GetTaxpayerInfoModel().TaxpayerSeq);
+                    // The tick's client is closed once it has connected.
+                    Sandbox.WaitFor(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.RemoteEndPoint.Port == 1115), 10);
                     upload.FinishUpdateInvoiceData();
                 }
                 finally
