@@ -237,8 +237,9 @@ namespace veltelix.XmlHelper
         {
             var sbTemp = new StringBuilder();
             sbTemp.Append("<InvoiceList>");
-            // Names, addresses, bank accounts, the remark and the goods names and specifications are
-            // escaped; the other values are appended as given. The element order here is the order sent.
+            // Text entered by people (names, addresses, bank accounts, the remark, goods names,
+            // specifications and units) is escaped; codes, dates and amounts are appended as given.
+            // The element order here is the order sent.
             foreach (var info in infos)
             {
                 sbTemp.Append("<Invoice>");
@@ -279,7 +280,7 @@ namespace veltelix.XmlHelper
                 sbTemp.Append(info.fpzt);
                 sbTemp.Append("</FPZT>");
                 sbTemp.Append("<KPR>");
-                sbTemp.Append(info.kpr);
+                sbTemp.Append(XmlEscape(info.kpr));
                 sbTemp.Append("</KPR>");
                 sbTemp.Append("<ZYSPMC>");
                 sbTemp.Append(XmlEscape(info.zyspmc));
@@ -327,10 +328,10 @@ namespace veltelix.XmlHelper
                 sbTemp.Append(XmlEscape(info.bz));
                 sbTemp.Append("</BZ>");
                 sbTemp.Append("<FHR>");
-                sbTemp.Append(info.fhr);
+                sbTemp.Append(XmlEscape(info.fhr));
                 sbTemp.Append("</FHR>");
                 sbTemp.Append("<SKR>");
-                sbTemp.Append(info.skr);
+                sbTemp.Append(XmlEscape(info.skr));
                 sbTemp.Append("</SKR>");
                 sbTemp.Append("<QDBZ>");
                 sbTemp.Append(info.qdbz);
@@ -381,7 +382,7 @@ namespace veltelix.XmlHelper
                 sbTemp.Append(info.ssyf);
                 sbTemp.Append("</SSYF>");
                 sbTemp.Append("<ZFR>");
-                sbTemp.Append(info.zfr);
+                sbTemp.Append(XmlEscape(info.zfr));
                 sbTemp.Append("</ZFR>");
                 sbTemp.Append("<ZFRQ>");
                 sbTemp.Append(info.zfrq);
@@ -472,7 +473,7 @@ namespace veltelix.XmlHelper
                     sbTemp.Append(XmlEscape(mx.ggxh));
                     sbTemp.Append("</GGXH>");
                     sbTemp.Append("<JLDW>");
-                    sbTemp.Append(mx.jldw);
+                    sbTemp.Append(XmlEscape(mx.jldw));
                     sbTemp.Append("</JLDW>");
                     sbTemp.Append("<SPSL>");
                     sbTemp.Append(mx.spsl);
@@ -574,7 +575,7 @@ namespace veltelix.XmlHelper
                 sbTemp_.Append(XmlEscape(mx.ggxh));
                 sbTemp_.Append("</GGXH>");
                 sbTemp_.Append("<JLDW>");
-                sbTemp_.Append(mx.jldw);
+                sbTemp_.Append(XmlEscape(mx.jldw));
                 sbTemp_.Append("</JLDW>");
                 sbTemp_.Append("<SPSL>");
                 sbTemp_.Append(mx.spsl);
