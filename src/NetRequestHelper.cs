@@ -16,28 +16,27 @@ namespace veltelix
     public class NetRequestHelper
     {
         /// <summary>
-        /// Returns SendJsonPostRequestWithJWT's result unchanged, so callers get the same three
+        /// Returns SendJsonPostRequest's result unchanged, so callers get the same three
         /// outcomes: response body, the fixed network-error string, or "402".
         /// </summary>
         public static string SendAutoJsonRequest(string urlStr, string body, int timeout = 10000) {
-            string str;
-            string str1 = SendJsonPostRequestWithJWT(urlStr, body, timeout);
-            if (str1 == "402") {
-                str = "402";
+            string result;
+            string response = SendJsonPostRequest(urlStr, body, timeout);
+            if (response == "402") {
+                result = "402";
             }
             else
-                str = str1;
-            return str;
+                result = response;
+            return result;
         }
         /// <summary>
         /// Posts the UTF-8 JSON body and never throws a WebException. A reply with status 402 and a
         /// failure with no response at all both map to "402". Any other HTTP error maps to the
         /// network-error string.
         /// </summary>
-        public static string SendJsonPostRequestWithJWT(string urlStr, string json, int timeout = 10000) {
+        public static string SendJsonPostRequest(string urlStr, string json, int timeout = 10000) {
             byte[] bytes = Encoding.UTF8.GetBytes(json);
-            string str;
-            string eqJsClient;
+            string result;
             try
             {
                 Stream requestStream = null;
@@ -49,7 +48,7 @@ namespace veltelix
                 httpWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;) eqjs_client";
                 // The length is the UTF-8 byte count, not the character count, so non-ASCII text
                 // is sized correctly. For example, "é" is 1 char but 2 bytes.
-                httpWebRequest.ContentLength = (long)((int)bytes.Length);
+                httpWebRequest.ContentLength = bytes.Length;
                 // The body is sent at once rather than waiting for a 100 Continue reply. This
                 // setting applies to the whole ServicePoint for this host.
                 httpWebRequest.ServicePoint.Expect100Continue = false;
@@ -60,7 +59,7 @@ namespace veltelix
                     // A failure while opening or writing the body returns the network-error string
                     // here, before any response is read.
                     requestStream = httpWebRequest.GetRequestStream();
-                    requestStream.Write(bytes, 0, (int)bytes.Length);
+                    requestStream.Write(bytes, 0, bytes.Length);
                     requestStream.Close();
                 }
                 catch (WebException)
@@ -69,11 +68,7 @@ namespace veltelix
                     {
                         requestStream.Close();
                     }
-                    requestStream = null;
-                    httpWebRequest = null;
-                    str = "网络连接异常";
-                    eqJsClient = str;
-                    return eqJsClient;
+                    return "网络连接异常";
                 }
                 catch (Exception)
                 {
@@ -81,18 +76,14 @@ namespace veltelix
                     {
                         requestStream.Close();
                     }
-                    httpWebRequest = null;
-                    str = "网络连接异常";
-                    eqJsClient = str;
-                    return eqJsClient;
+                    return "网络连接异常";
                 }
                 // The body is read as UTF-8 whatever charset the server declares.
                 // The response is closed with its reader, so the connection goes back to the pool.
-                using (StreamReader reader = new StreamReader(((HttpWebResponse)httpWebRequest.GetResponse()).GetResponseStream(), Encoding.UTF8))
+                using (StreamReader reader = new StreamReader(httpWebRequest.GetResponse().GetResponseStream(), Encoding.UTF8))
                 {
-                    str = reader.ReadToEnd();
+                    result = reader.ReadToEnd();
                 }
-                eqJsClient = str;
             }
             catch (WebException webException)
             {
@@ -101,19 +92,19 @@ namespace veltelix
                 // is "402", not the network-error string.
                 if (response == null)
                 {
-                    eqJsClient = "402";
+                    result = "402";
                 }
                 else if (response.StatusCode != HttpStatusCode.PaymentRequired)
                 {
-                    eqJsClient = "网络连接异常";
+                    result = "网络连接异常";
                 }
                 else
                 {
-                    eqJsClient = "402";
+                    result = "402";
                 }
                 response?.Close();
             }
-            return eqJsClient;
+            return result;
         }
     }
 }
