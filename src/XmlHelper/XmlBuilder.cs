@@ -116,11 +116,9 @@ namespace veltelix.XmlHelper
         /// <returns></returns>
         public string SystemTestRequest()
         {
-            StringBuilder sbContent = new StringBuilder();
             // The empty content still produces a CDATA section that holds only the XML
             // declaration.
-            sbContent.Append(RequestXml(InterfaceType.SystemTest.ToString(), "", InterfaceType.SystemTest.ToString()));
-            return sbContent.ToString();
+            return RequestXml(InterfaceType.SystemTest.ToString(), "", InterfaceType.SystemTest.ToString());
         }
 
         /// <summary>
@@ -129,9 +127,7 @@ namespace veltelix.XmlHelper
         /// <returns></returns>
         public string GetSysPublickeyRequest()
         {
-            StringBuilder sbContent = new StringBuilder();
-            sbContent.Append(RequestXml(InterfaceType.GetSysPublickey.ToString(), "<SystemInfoRequest></SystemInfoRequest>", InterfaceType.GetSysPublickey.ToString()));
-            return sbContent.ToString();
+            return RequestXml(InterfaceType.GetSysPublickey.ToString(), "<SystemInfoRequest></SystemInfoRequest>", InterfaceType.GetSysPublickey.ToString());
         }
         /// <summary>
         /// 获取系统时间请求报文
@@ -139,9 +135,7 @@ namespace veltelix.XmlHelper
         /// <returns></returns>
         public string GetSysTimeRequest()
         {
-            StringBuilder sbContent = new StringBuilder();
-            sbContent.Append(RequestXml(InterfaceType.GetSysTime.ToString(), "<SysTimeInfoRequest></SysTimeInfoRequest>", InterfaceType.GetSysTime.ToString()));
-            return sbContent.ToString();
+            return RequestXml(InterfaceType.GetSysTime.ToString(), "<SysTimeInfoRequest></SysTimeInfoRequest>", InterfaceType.GetSysTime.ToString());
         }
 
         /// <summary>
@@ -150,10 +144,8 @@ namespace veltelix.XmlHelper
         /// <returns></returns>
         public string GetSysParameterRequest()
         {
-            StringBuilder sbContent = new StringBuilder();
             // UpdateDate is sent empty.
-            sbContent.Append(RequestXml(InterfaceType.GetSysParameter.ToString(), "<SysSettingsInfoRequest><UpdateDate></UpdateDate></SysSettingsInfoRequest>", InterfaceType.GetSysParameter.ToString()));
-            return sbContent.ToString();
+            return RequestXml(InterfaceType.GetSysParameter.ToString(), "<SysSettingsInfoRequest><UpdateDate></UpdateDate></SysSettingsInfoRequest>", InterfaceType.GetSysParameter.ToString());
         }
         /// <summary>
         /// 纳税人及税控设备信息保存
@@ -519,8 +511,7 @@ namespace veltelix.XmlHelper
                 sbTemp.Append("</InvoiceItemList>"); //结束发票明细XML
 
                 // The list section is placed after the item list inside the same Invoice element.
-                string fpkjdqForTemp = GetFpkjdqXml(info.FpkjqdItems);
-                sbTemp.Append(fpkjdqForTemp);
+                sbTemp.Append(GetFpkjqdXml(info.FpkjqdItems));
 
                 sbTemp.Append("</Invoice>");
             }
@@ -533,7 +524,7 @@ namespace veltelix.XmlHelper
         /// </summary>
         /// <param name="items"></param>
         /// <returns></returns>
-        private string GetFpkjdqXml(List<Fpkjmx> items)
+        private string GetFpkjqdXml(List<Fpkjmx> items)
         {
             var sbTemp_ = new StringBuilder();
 
