@@ -57,7 +57,7 @@ namespace veltelix
         {
             Global.SettingModel = new SettingModel();
 
-            //데이터베이스 롤백
+            //回滚数据库
             this.RollBackDatabase();
 
             foreach (var p in DbHelper.SqliteHelper.Instance.GetSyspara())
@@ -83,7 +83,6 @@ namespace veltelix
             if (infoTmp != null)
             {
                 Global.SettingModel.TaxpayerAlias = infoTmp.TaxpayerAlias;
-                Global.SettingModel.TaxpayerAlias = infoTmp.TaxpayerAlias;
                 Global.SettingModel.TaxpayerCode = infoTmp.TaxpayerCode;
                 Global.SettingModel.TaxpayerName = infoTmp.TaxpayerName;
                 Global.SettingModel.DeviceNo = infoTmp.TaxDeviceNo;
@@ -107,8 +106,6 @@ namespace veltelix
                
                 string url = System.Configuration.ConfigurationManager.AppSettings["SettingsServiceUrl"];
 
-               
-                long stamp = Convert.ToInt64(GetTimestamp());
                 string param = "{\"key\":\"" + key + "\"}"; 
                 string sign = getSign(param);
                 string source = NetRequestHelper.SendAutoJsonRequest(url, sign, 10000);
