@@ -50,7 +50,7 @@ namespace veltelix
                 if (!string.IsNullOrEmpty(msg.MsgData))
                 {
                     return;
-                };
+                }
 
                 Taxpayerinfo taxpayerinfo = new Taxpayerinfo();
                 taxpayerinfo.TaxDeviceNo = msg.DeviceNo;
@@ -65,7 +65,6 @@ namespace veltelix
                 }
                             
                 Global.SettingModel.TaxpayerAlias = taxpayerinfo.TaxpayerAlias ;
-                string deviceno = taxpayerinfo.TaxpayerAlias ;
                 Global.SettingModel.TaxpayerCode = taxpayerinfo.TaxpayerCode;
                 Global.SettingModel.TaxpayerName = taxpayerinfo.TaxpayerName;
                 Global.SettingModel.DeviceNo= taxpayerinfo.TaxDeviceNo;
@@ -92,7 +91,7 @@ namespace veltelix
                 if (!string.IsNullOrEmpty(DriveHelper.GetTaxInfo().MsgData))
                 {
                     return;
-                };
+                }
 
                 Task<bool> task = new Task<bool>(() =>
                 {
