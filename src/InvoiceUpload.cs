@@ -17,7 +17,7 @@ namespace veltelix
     public class InvoiceUpload
     {
         private System.Timers.Timer _timer;
-        SocketHelper _sm = new SocketHelper("192.168.16.82", 1114);
+        SocketHelper _socketHelper = new SocketHelper("192.168.16.82", 1114);
         Controls controls = new Controls();
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace veltelix
         /// </summary>
         string ip = "192.168.16.82";
 
-        TcpClient tcpcz;
+        TcpClient tcpClient;
 
         /// <summary>
         /// 程序启动
@@ -51,9 +51,9 @@ namespace veltelix
                     {
                         LogHelper.WriteLog("idc端口:" + i.ToString());
                         ip = NetWorkHelper.GetAddressIP();
-                        _sm = new SocketHelper(ip, i);
-                        _sm.OnConnected += OnConnected;
-                        string started = _sm.Start();
+                        _socketHelper = new SocketHelper(ip, i);
+                        _socketHelper.OnConnected += OnConnected;
+                        string started = _socketHelper.Start();
                         // Start reports success as an empty string. Any other text is the failure
                         // reason and is only logged before the next port is tried.
                         if (started != "")
@@ -80,7 +80,7 @@ namespace veltelix
                 controls.ReadSPWithoutUI();
                 // Interval is in minutes, so 5 gives 300000 ms. A zero or negative interval makes
                 // the Timer constructor throw, and the outer catch logs it.
-                _timer = new System.Timers.Timer((double)(Global.SettingModel.Interval * 60000));
+                _timer = new System.Timers.Timer(Global.SettingModel.Interval * 60000);
                 // The timer repeats only when IsAuto is "1". For any other value it fires once and
                 // then stops.
                 _timer.AutoReset = Global.SettingModel.IsAuto == "1";
@@ -190,10 +190,10 @@ namespace veltelix
             // A new client is created on every tick, and StartWork closes it. It connects to this
             // service's own listening port, so an upload happens only while the local socket is
             // accepting connections.
-            tcpcz = new TcpClient();
-            if (!tcpcz.Connected)
+            tcpClient = new TcpClient();
+            if (!tcpClient.Connected)
             {
-                tcpcz.BeginConnect(ip, usingPort, StartWork, tcpcz);
+                tcpClient.BeginConnect(ip, usingPort, StartWork, tcpClient);
             }
         }
 
@@ -229,18 +229,18 @@ namespace veltelix
         {
             try
             {
-                Taxpayerinfo _tpi = Global.SettingModel.ToTaxPayerInfo("", "");
+                Taxpayerinfo taxpayerinfo = Global.SettingModel.ToTaxPayerInfo("", "");
                 // Mark times are stored only for a known taxpayer. Each global end time moves to
                 // now only when its store call reports success, so a failed save leaves the older
                 // time in place.
-                if (!string.IsNullOrEmpty(_tpi.TaxpayerCode))
+                if (!string.IsNullOrEmpty(taxpayerinfo.TaxpayerCode))
                 {
-                    if (SqliteHelper.Instance.AddOrUpdateMarkTime(_tpi, Global.BeginDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
+                    if (SqliteHelper.Instance.AddOrUpdateMarkTime(taxpayerinfo, Global.BeginDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
                     {
                         Global.EndDt = DateTime.Now;
                     }
 
-                    if (SqliteHelper.Instance.AddOrUpdateZfMarkTime(_tpi, Global.ZfBeginDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
+                    if (SqliteHelper.Instance.AddOrUpdateZfMarkTime(taxpayerinfo, Global.ZfBeginDt.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")))
                     {
                         Global.ZfEndDt = DateTime.Now;
                     }
@@ -253,7 +253,7 @@ namespace veltelix
                 {
                     usingPort = ReadPort();
                     _timer?.Stop();
-                    _sm?.Stop();
+                    _socketHelper?.Stop();
                 }
                 catch (System.Exception ex)
                 {
