@@ -117,8 +117,8 @@ namespace veltelix
         internal static bool GetInternetStatus()
         {
             // Receives the connection flags, which are ignored; only the returned bool is used.
-            int Description = 0;
-            return NativeMethods.InternetGetConnectedState(ref Description, 0);   
+            int flags = 0;
+            return NativeMethods.InternetGetConnectedState(ref flags, 0);   
         }
     }
 }

@@ -59,10 +59,10 @@ namespace veltelix
         /// folder, so C:\App\Client\ gives C:\App\DataBase\invoice.db. A base path with no
         /// directory separator before its last character makes Substring throw.
         /// </summary>
-        private GlobalManager(int enmuType)
+        private GlobalManager(int enumType)
         {
-            string _appPath = System.AppDomain.CurrentDomain.BaseDirectory;
-            string subPath = _appPath.Substring(0, _appPath.Length - 1);
+            string appPath = System.AppDomain.CurrentDomain.BaseDirectory;
+            string subPath = appPath.Substring(0, appPath.Length - 1);
 
             this._connectionClientString = string.Format("data source={0};password=<db-password>",
                 Path.Combine(subPath.Substring(0, subPath.LastIndexOf(Path.DirectorySeparatorChar)), "DataBase\\invoice.db"));
