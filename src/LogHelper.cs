@@ -32,7 +32,7 @@ namespace veltelix
         /// <summary>
         /// 写错误日志
         /// </summary>
-        /// <param name="info">要嘘入的字符串</param>
+        /// <param name="info">要写入的字符串</param>
         /// <param name="exc">Exception对象</param>
         public static void ErrorLog(string info, Exception exc)
         {
