@@ -74,8 +74,8 @@ namespace veltelix.Tests
                     upload.Theout(null, null);
                     Sandbox.WaitFor(() => SqliteHelper.Instance.GetTaxpayerInfoModel() != null, 10);
                     Assert.Equal(service.Taxpayers[Sandbox.TaxpayerNo], SqliteHelper.Instance.GetTaxpayerInfoModel().TaxpayerSeq);
-                    // The tick's client is closed once it has connected.
-                    Sandbox.WaitFor(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.RemoteEndPoint.Port == 1115), 10);
+                    // The tick's client is closed once it has connected; one that closed first waits in TIME_WAIT.
+                    Sandbox.WaitFor(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.RemoteEndPoint.Port == 1115 && c.State != TcpState.TimeWait), 10);
                     upload.FinishUpdateInvoiceData();
                 }
                 finally
